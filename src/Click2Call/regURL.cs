@@ -17,7 +17,7 @@ namespace Click2Call
 
 		public void removeVariables()
 		{
-			if (Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\RegisteredApplications\ClickToCall", false) != null)
+			if (Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\RegisteredApplications", "ClickToCall", null) != null)
 			{
 				RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\RegisteredApplications", true);	
 				key.DeleteValue("ClickToCall");
