@@ -12,21 +12,23 @@ namespace Click2Call.Tests
 	{
 		static readonly string root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../.."));
 		static readonly string exe = Path.Combine(root, "src/Click2Call/bin/Debug/net48/Click2Call.exe");
-		static readonly string home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
-		static readonly string regFile = home + "\\ClickToCall.reg";
+		static readonly string registry = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "registry");
+		static readonly string regFile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile) + "\\ClickToCall.reg";
 		const string userChoice = @"SOFTWARE\Microsoft\Windows\Shell\Associations\UrlAssociations\";
 
 		static JobTests()
 		{
-			Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(home, "registry"));
+			Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", registry);
 		}
 
 		public JobTests()
 		{
-			if (Directory.Exists(home))
+			if (Directory.Exists(registry))
 			{
-				Directory.Delete(home, true);
+				Directory.Delete(registry, true);
 			}
+			Registry.CurrentUser.DeleteSubKeyTree(userChoice + "tel", false);
+			Registry.CurrentUser.DeleteSubKeyTree(userChoice + "callto", false);
 		}
 
 		// Starts Click2Call.exe with the argument and presses Return on each message box it shows.
