@@ -120,11 +120,11 @@ namespace Click2Call
 			RegFileContents += Environment.NewLine;
 			RegFileContents += "[HKEY_CLASSES_ROOT\\TRiNG\\ClickToCall\\shell\\open\\command]" + Environment.NewLine;
 
-			string newFile = exe.Replace("\\", "\\\\");
+			string escapedExe = exe.Replace("\\", "\\\\");
 
-			Console.Write(newFile);
+			Console.Write(escapedExe);
 
-			RegFileContents += "@=\"\\\"" + newFile + "\\\" \\\"%1\\\"\"" + Environment.NewLine;
+			RegFileContents += "@=\"\\\"" + escapedExe + "\\\" \\\"%1\\\"\"" + Environment.NewLine;
 			RegFileContents += Environment.NewLine;
 
 			System.IO.File.WriteAllText(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile) + "\\" + regFile, RegFileContents);
