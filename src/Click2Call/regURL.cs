@@ -56,7 +56,6 @@ namespace Click2Call
 		public void writeDelRegFile(string regFile)
 		{
 			string path = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
-			string exe = Assembly.GetEntryAssembly().Location;
 			string RegFileContents = "Windows Registry Editor Version 5.00" + Environment.NewLine;
 			RegFileContents += Environment.NewLine;
 			RegFileContents += "[HKEY_LOCAL_MACHINE\\SOFTWARE\\RegisteredApplications]" + Environment.NewLine;
@@ -81,7 +80,6 @@ namespace Click2Call
 		public void writeRegFile(string regFile)
 		{
 
-			string path = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
 			string exe = Assembly.GetEntryAssembly().Location;
 			string RegFileContents = "Windows Registry Editor Version 5.00" + Environment.NewLine;
 			RegFileContents += Environment.NewLine;
@@ -179,7 +177,7 @@ namespace Click2Call
 				key.Close();
 
 				key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Clients\TRiNG\ClickToCall\Capabilities");
-				if ((string)Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\TRiNG\Clients\ClickToCall\Capabilities", "ApplicationDescription", null) == null)
+				if (Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\TRiNG\Clients\ClickToCall\Capabilities", "ApplicationDescription", null) == null)
 				{
 					key.SetValue("ApplicationDescription", "Superfast, Click to Call");
 				}
